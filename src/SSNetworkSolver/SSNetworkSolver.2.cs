@@ -1,0 +1,11 @@
+using BelneLia.Hydraulics.Framework;
+using System.Runtime.InteropServices;
+using BelneLia.Hydraulics.MathFramework;
+using BelneLia.Hydraulics.MathFramework.AMOSLinear;
+using BelneLia.Hydraulics.PropertyUtilities;
+
+namespace BelneLia.Hydraulics.SSNetworkSolver
+{
+    [ComVisible(false)]
+    internal delegate void BuildCallBackType(CLinearEquationSet les);
+}
