@@ -4,7 +4,6 @@ using System.Collections;
 using BelneLia.Hydraulics.PropertyUtilities;
 using BelneLia.Hydraulics.Framework;
 
-using DaltaTorResources;
 
 
 namespace BelneLia.Hydraulics.SSNetworkSolver

@@ -1,7 +1,5 @@
 using BelneLia.Hydraulics.Framework;
 using System.Runtime.InteropServices;
-using BelneLia.Hydraulics.MathFramework;
-using BelneLia.Hydraulics.MathFramework.AMOSLinear;
 using BelneLia.Hydraulics.PropertyUtilities;
 
 namespace BelneLia.Hydraulics.SSNetworkSolver

@@ -10,8 +10,6 @@ using PU = BelneLia.Hydraulics.PropertyUtilities;
 using Data = BelneLia.Hydraulics.Data;
 using rstr = AHResources.Resources;
 using Microsoft.Win32;
-using Ams.Numerical;
-using Ams.Numerical.Numeric;
 using BelneLia.Hydraulics.Framework;
 
 namespace BelneLia.Hydraulics.SSNetworkSolver
@@ -288,7 +286,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 propertyCollection.Add(rprop);
 
                 Data.EnumValues enumVal = new Data.EnumValues();
-                enumVal.Add(((int)(NonLinearSolverMethod.NewtonLine)), rstr.NewtonLine);
+                enumVal.Add(((int)(NonLinearSolverMethod.NewtonLineSearch)), rstr.NewtonLine);
                 enumVal.Add(((int)(NonLinearSolverMethod.NewtonHybrid)), rstr.NewtonHybrid);
                 enumVal.Add(((int)(NonLinearSolverMethod.FastNewton)), rstr.FastNewton);
                 enumVal.Add(((int)(NonLinearSolverMethod.LevenbergMarquardt)), rstr.LevenbergMarquardt);
@@ -302,18 +300,22 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 Data.IntegerProperty delayKEProp = new Data.IntegerProperty(0, 0);
                 delayKEProp.Description = rstr.DelayKEIterationsDescription;
                 delayKEProp.AfterValueChanged += (object o, double i) => { DelayKEIterations = ((Data.IntegerProperty)o).Value; };
+                propertyCollection.Add(delayKEProp);
                 // add preserve dp property
                 Data.BooleanProperty preDPIterProp = new Data.BooleanProperty(false);
                 preDPIterProp.Description = rstr.PreserveDPDescription;
                 preDPIterProp.AfterValueChanged += (object o, double i) => { PreserveDPOnIteration = ((Data.BooleanProperty)o).Value; };
+                propertyCollection.Add(preDPIterProp);
                 // add iterate up/down stream unitops property
                 Data.BooleanProperty iterateUpDownStreamProp = new Data.BooleanProperty(false);
                 iterateUpDownStreamProp.Description = rstr.IterateUnitOpsOnIncreasingErrorDescription;
                 iterateUpDownStreamProp.AfterValueChanged += (object o, double i) => { IterateUnitOpsOnIncreasingError = ((Data.BooleanProperty)o).Value; };
+                propertyCollection.Add(iterateUpDownStreamProp);
                 // add enthalpy is stagnation property
                 Data.BooleanProperty useStagnationEnthalpyProp = new Data.BooleanProperty(false);
                 useStagnationEnthalpyProp.Description = rstr.SpecifyEnthalpyAsStagnationDescription;
                 useStagnationEnthalpyProp.AfterValueChanged += (object o, double i) => { SpecifyEnthalpyAsStagnation = ((Data.BooleanProperty)o).Value; };
+                propertyCollection.Add(useStagnationEnthalpyProp);
             }
             catch (Exception Ex)
             {
@@ -1518,12 +1520,12 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             else if (outCon != 0 && outCon == iBdry)
             {
                 // All connected outlets are boundaries: evaluate from the outlets
-                fcalcdir = CalcDirection.OutletCalcDir;
+                fcalcdir = CalcDirection.InletCalcDir;
             }
             else if (inCon != 0 && inCon == inBdry)
             {
                 // All connected inlets are boundaries: evaluate from the inlets
-                fcalcdir = CalcDirection.InletCalcDir;
+                fcalcdir = CalcDirection.OutletCalcDir;
             }
             else
             {

@@ -3,13 +3,9 @@ using System.Collections;
 
 using BelneLia.Hydraulics.Framework;
 using BelneLia.Hydraulics.PropertyUtilities;
-using BelneLia.Hydraulics.AMOS;
 using BelneLia.Hydraulics.SSNetworkSolver;
 
-using AHR = BelneLia.Hydraulics.AspenHydraulicsResources;
 using SSNS = BelneLia.Hydraulics.SSNetworkSolver;
-using BelneLia.Hydraulics.AspenHydraulicsResources;
-using BelneLia.Hydraulics.Utilities;
 
 namespace BelneLia.Hydraulics.SSNetworkSolver
 {
