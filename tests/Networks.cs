@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using AHResources;
+using BelneLia.Hydraulics.Data;
 using BelneLia.Hydraulics.Framework;
 using BelneLia.Hydraulics.PropertyUtilities;
 using BelneLia.Hydraulics.SSNetworkSolver;
@@ -23,6 +26,51 @@ namespace SSNetworkSolver.Tests
             var solver = new BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver { Network = network, Thermo = thermo };
             solver.SetSolverUnitOpLocally("SSNetworkSolver");
             return solver;
+        }
+
+        /// <summary>
+        /// Two relief sources (0.5 kg/s at 320 K, 0.8 kg/s at 300 K) through a pipe and a multi-segment pipe into a
+        /// combining tee, then a header, a valve, a separator and a tip line to atmosphere; all 0.1 m.
+        /// </summary>
+        internal class FlareTree
+        {
+            internal readonly IdealGasPropertyPackage Thermo = Methane();
+            internal readonly Network Network;
+            internal readonly PipeSegment Source1, Header, TipLine;
+            internal readonly MultiSegPipe Source2;
+            internal readonly T_Junction Tee;
+            internal readonly Valve Valve;
+            internal readonly Separator Drum;
+
+            internal FlareTree()
+            {
+                Network = new Network(Thermo);
+                Source1 = Network.Add(new PipeSegment("Source 1", 50.0, 0.1));
+                Source2 = Network.Add(new MultiSegPipe("Source 2", 80.0, 0.1));
+                Tee = Network.Add(new T_Junction("Tee", 0.1, true));
+                Header = Network.Add(new PipeSegment("Header", 100.0, 0.1));
+                Valve = Network.Add(new Valve("Valve", 0.1, 0.06));
+                Drum = Network.Add(new Separator("Drum", 0.1));
+                TipLine = Network.Add(new PipeSegment("Tip line", 30.0, 0.1));
+                Network.Connect(Source1, 1, Tee, 0);
+                Network.Connect(Source2, 1, Tee, 2);
+                Network.Connect(Tee, 1, Header, 0);
+                Network.Connect(Header, 1, Valve, 0);
+                Network.Connect(Valve, 1, Drum, 0);
+                Network.Connect(Drum, 1, TipLine, 0);
+                Network.SpecifyFlow(Source1.PortCollection.Item(0), 0.5, 1.0);
+                Phase(Source1, 0).Temperature.Value = 320.0;
+                Network.SpecifyFlow(Source2.PortCollection.Item(0), 0.8, 1.0);
+                Phase(Source2, 0).Temperature.Value = 300.0;
+                Network.SpecifyPressure(TipLine.PortCollection.Item(1), Atmospheric, 1.0);
+            }
+        }
+
+        /// <summary>Switches kinetic energy off through the solver's data property, as the host does.</summary>
+        internal static void ExcludeKineticEnergy(BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver solver)
+        {
+            solver.PropertyCollection.OfType<EnumProperty>().Single(p => p.Description == Resources.EnergyBalKE).Value
+                = (int)KineticEnergyMethod.DoNotInclude;
         }
 
         internal static IPhase Phase(UnitOp op, int port)

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using AHResources;
 using BelneLia.Components.Utilities;
 using BelneLia.Hydraulics.Data;
 using BelneLia.Hydraulics.Framework;
@@ -21,15 +22,15 @@ namespace SSNetworkSolver.Tests
         {
             var solver = new BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver();
 
-            Setting<IntegerProperty>(solver, "Maximum inner iterations").Value = 7;
+            Setting<IntegerProperty>(solver, Resources.MaxInnerIter).Value = 7;
             Assert.Equal(7, solver.InnerIterMax);
 
-            var method = Setting<EnumProperty>(solver, "Non-linear solution method");
+            var method = Setting<EnumProperty>(solver, Resources.NonlinearMethod);
             Assert.Contains((int)NonLinearSolverMethod.NewtonLineSearch, method.Values.Keys);
             method.Value = (int)NonLinearSolverMethod.NewtonLineSearch;
             Assert.Equal(NonLinearSolverMethod.NewtonLineSearch, solver.NonlinearSolver);
 
-            Setting<IntegerProperty>(solver, "Number of inner iterations before kinetic energy is included").Value = 3;
+            Setting<IntegerProperty>(solver, Resources.DelayKEIterationsDescription).Value = 3;
             Assert.Equal(3, solver.DelayKEIterations);
         }
 
