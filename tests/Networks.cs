@@ -66,6 +66,38 @@ namespace SSNetworkSolver.Tests
             }
         }
 
+        /// <summary>
+        /// 1 kg/s of methane at 300 K into a pipe, a dividing tee, two parallel pipes of 0.1 m (100 m and 300 m), a
+        /// combining tee and a pipe to atmosphere.
+        /// </summary>
+        internal class Loop
+        {
+            internal readonly IdealGasPropertyPackage Thermo = Methane();
+            internal readonly Network Network;
+            internal readonly PipeSegment Inlet, Short, Long, Outlet;
+            internal readonly T_Junction Divider, Combiner;
+
+            internal Loop()
+            {
+                Network = new Network(Thermo);
+                Inlet = Network.Add(new PipeSegment("Inlet", 50.0, 0.1));
+                Divider = Network.Add(new T_Junction("Divider", 0.1, false));
+                Short = Network.Add(new PipeSegment("Short", 100.0, 0.1));
+                Long = Network.Add(new PipeSegment("Long", 300.0, 0.1));
+                Combiner = Network.Add(new T_Junction("Combiner", 0.1, true));
+                Outlet = Network.Add(new PipeSegment("Outlet", 50.0, 0.1));
+                Network.Connect(Inlet, 1, Divider, 0);
+                Network.Connect(Divider, 1, Short, 0);
+                Network.Connect(Divider, 2, Long, 0);
+                Network.Connect(Short, 1, Combiner, 0);
+                Network.Connect(Long, 1, Combiner, 2);
+                Network.Connect(Combiner, 1, Outlet, 0);
+                Network.SpecifyFlow(Inlet.PortCollection.Item(0), 1.0, 1.0);
+                Phase(Inlet, 0).Temperature.Value = 300.0;
+                Network.SpecifyPressure(Outlet.PortCollection.Item(1), Atmospheric, 1.0);
+            }
+        }
+
         /// <summary>Switches kinetic energy off through the solver's data property, as the host does.</summary>
         internal static void ExcludeKineticEnergy(BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver solver)
         {

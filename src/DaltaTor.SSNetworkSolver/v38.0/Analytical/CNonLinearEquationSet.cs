@@ -986,7 +986,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     int k, i;
                     double[,] matrix = new double[number, number2];
 
-                    if (GetJacobianMatrix(matrix, false))
+                    if (GetJacobianMatrix(matrix, true))
                     {
                         k = -1;
                         for (i = 0; i < number; i++)
