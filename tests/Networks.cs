@@ -98,6 +98,49 @@ namespace SSNetworkSolver.Tests
             }
         }
 
+        /// <summary>
+        /// 1 kg/s at 300 K into a pipe and a dividing tee whose outlet pipe (20 m) runs to atmosphere and whose branch pipe
+        /// runs to a 300 kPa pressure boundary at 350 K, so that flow enters there. Black oil: gas gravity 0.7, with
+        /// a reference of gas, oil and water at 2 : 1 : 1 at the 300 kPa boundary and no compounds in the package.
+        /// </summary>
+        internal class ReverseFlow
+        {
+            internal readonly IdealGasPropertyPackage Thermo;
+            internal readonly Network Network;
+            internal readonly PipeSegment In, Out, Back;
+
+            internal ReverseFlow(IdealGasPropertyPackage thermo, bool blackOil)
+            {
+                Thermo = thermo;
+                Network = new Network(thermo);
+                In = Network.Add(new PipeSegment("In", 50.0, 0.1));
+                var tee = Network.Add(new T_Junction("Tee", 0.1, false));
+                Out = Network.Add(new PipeSegment("Out", 20.0, 0.1));
+                Back = Network.Add(new PipeSegment("Back", 100.0, 0.1));
+                Network.Connect(In, 1, tee, 0);
+                Network.Connect(tee, 1, Out, 0);
+                Network.Connect(tee, 2, Back, 0);
+                double[] composition = blackOil ? new double[0] : new[] { 1.0 };
+                foreach (var port in new[] { In.PortCollection.Item(0), Out.PortCollection.Item(1), Back.PortCollection.Item(1) })
+                {
+                    var stream = (FlowStream)port.FlowStream;
+                    stream.IsBlackOil = blackOil;
+                    stream.GasGravity.Value = 0.7;
+                    stream.OilGravity.Value = 0.8;
+                    stream.WaterGravity.Value = 1.0;
+                    stream.GasMassFlowrate.Value = port == In.PortCollection.Item(0) ? 1.0 : 0.2;
+                    stream.OilMassFlowrate.Value = port == In.PortCollection.Item(0) ? 0.0 : 0.1;
+                    stream.WaterMassFlowrate.Value = port == In.PortCollection.Item(0) ? 0.0 : 0.1;
+                }
+                Network.SpecifyFlow(In.PortCollection.Item(0), 1.0, composition);
+                Phase(In, 0).Temperature.Value = 300.0;
+                Network.SpecifyPressure(Out.PortCollection.Item(1), Atmospheric, composition);
+                Phase(Out, 1).Temperature.Value = 300.0;
+                Network.SpecifyPressure(Back.PortCollection.Item(1), 300000.0, composition);
+                Phase(Back, 1).Temperature.Value = 350.0;
+            }
+        }
+
         /// <summary>Switches kinetic energy off through the solver's data property, as the host does.</summary>
         internal static void ExcludeKineticEnergy(BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver solver)
         {
