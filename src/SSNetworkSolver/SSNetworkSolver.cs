@@ -1674,6 +1674,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                     mInnerLastIter = iterationCount;
                     ((solverStatus[0]) as Data.IntegerProperty).Value = mInnerLastIter;
+                    mInnerIterationCallBack?.Invoke(this);
 
                     Balance(iterationCount < this.DelayKEIterations + 1, this.DelayKEIterations <= 0, rng);
 
@@ -1721,6 +1722,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                             ((solverStatus[5]) as Data.StringProperty).Value = fcalc.UnitOp.Name;
                             mCurrentUnitOp = fcalc.UnitOp.Name;
+                            mInnerUnitOpCallBack?.Invoke(this);
                             if (!InJacobian)
                             {
                                 DoCallBack();
@@ -1785,6 +1787,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                             ((solverStatus[5]) as Data.StringProperty).Value = fcalc.UnitOp.Name;
                             mCurrentUnitOp = fcalc.UnitOp.Name;
+                            mInnerUnitOpCallBack?.Invoke(this);
                             if (!InJacobian)
                             {
                                 DoCallBack();
@@ -2120,6 +2123,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         "Network", true, true);
                 } while (fex != null);
 
+                mInnerErrorCallBack?.Invoke(this);
                 this.DoCallBack();
 
                 throw new Exception(rstr.InnerLoopFail, Ex); 

@@ -270,6 +270,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     // Solve till new Jacobian.
                     while (mOuterIters <= mMaxIter)
                     {
+                        mIterationCallBack?.Invoke(mSolver);
                         retcode = solver.SolveStep(AMOSSolverDirective.Continue, out info);
 
                         if ((retcode != AMOSretcode.Success) && (retcode != AMOSretcode.ZeroStep))
@@ -356,6 +357,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             }
             catch (Exception e)
             {
+                mErrorCallBack?.Invoke(mSolver);
                 throw (new Exception("CNonLinearEquationSet Solve Failure", e));
             }
             finally
@@ -449,6 +451,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                     while (retcode == AMOSretcode.ZeroStep)
                     {
+                        mIterationCallBack?.Invoke(mSolver);
                         retcode = solver.SolveStep(AMOSSolverDirective.Continue, out info);
                     }
                 }
@@ -456,6 +459,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
             catch (Exception e)
             {
+                mErrorCallBack?.Invoke(mSolver);
                 throw (new Exception("CNonLinearEquationSet Solve Failure", e));
             }
         }
@@ -1283,6 +1287,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             for (int iter = StartIter; iter < mMaxIter; iter++)
             {
                 mOuterIters = iter;
+                mIterationCallBack?.Invoke(mSolver);
 
                 if (!GetJacobianMatrix(jacobian, true))
                 {
