@@ -221,7 +221,27 @@ namespace AMOSNonLinear
             Value = Name == "InJacobian" && mInJacobian ? (object)true : null;
         }
 
-        public abstract AMOSretcode SolveStep(AMOSSolverDirective directive, out int info);
+        /// <summary>RecheckInit: the residuals at the current variables; Continue: one iteration.</summary>
+        public AMOSretcode SolveStep(AMOSSolverDirective directive, out int info)
+        {
+            info = mIterations;
+            if (directive == AMOSSolverDirective.RecheckInit)
+            {
+                mEso.GetVariables(null, ref mX);
+                mResiduals = Residuals(mX, false);
+                return Converged(mResiduals) ? AMOSretcode.Success : AMOSretcode.ZeroStep;
+            }
+            if (++mIterations > IterationCap)
+            {
+                mMessages?.WriteToOutputDevice(GetType().Name + ": iteration limit reached");
+                return AMOSretcode.NotAvailable;
+            }
+            return Iterate();
+        }
+
+        protected abstract bool Converged(double[] r);
+
+        protected abstract AMOSretcode Iterate();
 
         /// <summary>Sets the variables and returns the residuals there.</summary>
         protected double[] Residuals(double[] x, bool inJacobian)
@@ -240,13 +260,6 @@ namespace AMOSNonLinear
                 mInJacobian = false;
             }
             return r;
-        }
-
-        /// <summary>Reads the variables and evaluates the residuals there.</summary>
-        protected void Start()
-        {
-            mEso.GetVariables(null, ref mX);
-            mResiduals = Residuals(mX, false);
         }
 
         /// <summary>The Jacobian the equation set gives (task 4|8).</summary>
@@ -304,19 +317,13 @@ namespace AMOSNonLinear
         {
         }
 
-        public override AMOSretcode SolveStep(AMOSSolverDirective directive, out int info)
+        protected override bool Converged(double[] r)
         {
-            info = mIterations;
-            if (directive == AMOSSolverDirective.RecheckInit)
-            {
-                Start();
-                return SumOfSquares(mResiduals) <= mParameters.Get("Acc", 0.0) ? AMOSretcode.Success : AMOSretcode.ZeroStep;
-            }
-            if (++mIterations > IterationCap)
-            {
-                mMessages?.WriteToOutputDevice("Levenberg-Marquardt: iteration limit reached");
-                return AMOSretcode.NotAvailable;
-            }
+            return SumOfSquares(r) <= mParameters.Get("Acc", 0.0);
+        }
+
+        protected override AMOSretcode Iterate()
+        {
             double hmax = mParameters.Get("Hmax", 0.0);
             Matrix<double> jac = hmax > 0.0 ? JacobianByPerturbation(mParameters.Get("Hmin", 1e-6), hmax) : JacobianFromEso();
             Matrix<double> jtj = jac.TransposeThisAndMultiply(jac);
@@ -341,7 +348,7 @@ namespace AMOSNonLinear
                     mX = x;
                     mResiduals = r;
                     mLambda = Math.Max(mLambda / 10.0, 1e-12);
-                    return SumOfSquares(r) <= mParameters.Get("Acc", 0.0) ? AMOSretcode.Success : AMOSretcode.ZeroStep;
+                    return Converged(r) ? AMOSretcode.Success : AMOSretcode.ZeroStep;
                 }
                 mLambda *= 10.0;
             }
@@ -362,19 +369,8 @@ namespace AMOSNonLinear
         {
         }
 
-        public override AMOSretcode SolveStep(AMOSSolverDirective directive, out int info)
+        protected override AMOSretcode Iterate()
         {
-            info = mIterations;
-            if (directive == AMOSSolverDirective.RecheckInit)
-            {
-                Start();
-                return Converged(mResiduals) ? AMOSretcode.Success : AMOSretcode.ZeroStep;
-            }
-            if (++mIterations > IterationCap)
-            {
-                mMessages?.WriteToOutputDevice("Newton: iteration limit reached");
-                return AMOSretcode.NotAvailable;
-            }
             Vector<double> step = JacobianFromEso().PseudoInverse() * Vector<double>.Build.DenseOfArray(mResiduals).Negate();
             if (mIterations <= mParameters.Get("CreepIter", 0))
             {
@@ -406,7 +402,7 @@ namespace AMOSNonLinear
             return Converged(r) || relativeStep <= mParameters.Get("RelTol", 0.0) ? AMOSretcode.Success : AMOSretcode.ZeroStep;
         }
 
-        private bool Converged(double[] r)
+        protected override bool Converged(double[] r)
         {
             double largest = 0.0;
             foreach (double value in r)

@@ -137,6 +137,7 @@ namespace BelneLia.Hydraulics.Framework
 
         protected ObjectAnalysisStatus[] GetUnitOperationStatus(IUnitOpCollection unitOps)
         {
+            List<UnitOp> ops = unitOps.ToList();
             ObjectAnalysisStatus[] stats = new ObjectAnalysisStatus[unitOps.Count];
             for (int i = 0; i < unitOps.Count; i++)
             {
@@ -151,7 +152,7 @@ namespace BelneLia.Hydraulics.Framework
                 {
                     IUnitOp other = null;
                     op.GetConnectedUnitOp(j, ref other);
-                    stat.ConArray[j] = other == null ? -32767 : IndexOf(unitOps, other);
+                    stat.ConArray[j] = other == null ? -32767 : ops.IndexOf((UnitOp)other);
                     if (other == null && op.PortCollection.Item(j).PortType != PortDirectionEnum.Internal)
                     {
                         stat.IsBoundary = true;
@@ -192,18 +193,6 @@ namespace BelneLia.Hydraulics.Framework
             }
             DiagnosticMessage("The unit operations do not form one connected network", SolverMessageTypeEnum.ERROR, "Network", false, true);
             return false;
-        }
-
-        private static int IndexOf(IUnitOpCollection unitOps, IUnitOp op)
-        {
-            for (int i = 0; i < unitOps.Count; i++)
-            {
-                if (unitOps[i] == op)
-                {
-                    return i;
-                }
-            }
-            return -32767;
         }
     }
 
