@@ -80,6 +80,12 @@ namespace BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp
             return mUnitOp.PortCollection.Item(Index);
         }
 
+        /// <summary>The flow area of a diameter, pi D^2 / 4.</summary>
+        protected static double Area(double diameter)
+        {
+            return Math.PI * diameter * diameter / 4.0;
+        }
+
         /// <summary>R T / M of a port's stream.</summary>
         protected static double SpecificGasConstantTimesT(IPort port)
         {
@@ -230,8 +236,7 @@ namespace BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp
                 return 0.0;
             }
             IPhase phase = port.FlowStream.GetPhaseByID(0);
-            double area = Math.PI * port.Diameter.Value * port.Diameter.Value / 4.0;
-            double v = Math.Abs(port.FlowStream.MassFlowrate.Value) / area
+            double v = Math.Abs(port.FlowStream.MassFlowrate.Value) / Area(port.Diameter.Value)
                 * IdealGasPropertyPackage.R * temperature / (phase.Pressure.Value * phase.MolecularWeight.Value);
             return v * v / 2.0;
         }
@@ -317,7 +322,7 @@ namespace BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp
 
         protected override double FlowArea
         {
-            get { double d = ((PipeSegment)mUnitOp).InternalDiameter.Value; return Math.PI * d * d / 4.0; }
+            get { return Area(((PipeSegment)mUnitOp).InternalDiameter.Value); }
         }
     }
 
@@ -331,7 +336,7 @@ namespace BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp
 
         protected override double FlowArea
         {
-            get { double d = ((MultiSegPipe)mUnitOp).InternalDiameter.Value; return Math.PI * d * d / 4.0; }
+            get { return Area(((MultiSegPipe)mUnitOp).InternalDiameter.Value); }
         }
 
         /// <summary>The stand-in pipe is one segment: it has no internal pipes whose mass flows to follow.</summary>
@@ -350,7 +355,7 @@ namespace BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp
 
         protected override double FlowArea
         {
-            get { double d = Port(0).Diameter.Value; return Math.PI * d * d / 4.0; }
+            get { return Area(Port(0).Diameter.Value); }
         }
     }
 

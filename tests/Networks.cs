@@ -141,11 +141,25 @@ namespace SSNetworkSolver.Tests
             }
         }
 
+        /// <summary>One pipe of 0.1 m from a flow boundary (methane) to atmosphere.</summary>
+        internal static PipeSegment Line(Network network, double length, double flow)
+        {
+            var pipe = network.Add(new PipeSegment("Line", length, 0.1));
+            network.SpecifyFlow(pipe.PortCollection.Item(0), flow, 1.0);
+            network.SpecifyPressure(pipe.PortCollection.Item(1), Atmospheric, 1.0);
+            return pipe;
+        }
+
+        /// <summary>The solver's data property of a description, which the host edits.</summary>
+        internal static T Setting<T>(BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver solver, string description) where T : Property
+        {
+            return solver.PropertyCollection.OfType<T>().Single(p => p.Description == description);
+        }
+
         /// <summary>Switches kinetic energy off through the solver's data property, as the host does.</summary>
         internal static void ExcludeKineticEnergy(BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver solver)
         {
-            solver.PropertyCollection.OfType<EnumProperty>().Single(p => p.Description == Resources.EnergyBalKE).Value
-                = (int)KineticEnergyMethod.DoNotInclude;
+            Setting<EnumProperty>(solver, Resources.EnergyBalKE).Value = (int)KineticEnergyMethod.DoNotInclude;
         }
 
         internal static IPhase Phase(UnitOp op, int port)

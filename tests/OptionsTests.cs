@@ -15,14 +15,6 @@ namespace SSNetworkSolver.Tests
     /// <summary>The solver's options on networks it can solve: energy specifications, kinetic energy, choking, black oil, estimates.</summary>
     public class OptionsTests
     {
-        private static PipeSegment Line(Network network, double length, double flow)
-        {
-            var pipe = network.Add(new PipeSegment("Line", length, 0.1));
-            network.SpecifyFlow(pipe.PortCollection.Item(0), flow, 1.0);
-            network.SpecifyPressure(pipe.PortCollection.Item(1), Atmospheric, 1.0);
-            return pipe;
-        }
-
         [Theory]
         [InlineData("enthalpy")]
         [InlineData("stagnation enthalpy")]
@@ -92,7 +84,7 @@ namespace SSNetworkSolver.Tests
             var pipe = Line(network, 100.0, 1.0);
             Phase(pipe, 0).Temperature.Value = 300.0;
             var solver = Solver(network, thermo);
-            solver.PropertyCollection.OfType<EnumProperty>().Single(p => p.Description == Resources.EnergyBalKE).Value = (int)method;
+            Setting<EnumProperty>(solver, Resources.EnergyBalKE).Value = (int)method;
             solver.Solve();
 
             double area = Math.PI * 0.1 * 0.1 / 4.0;
@@ -110,8 +102,7 @@ namespace SSNetworkSolver.Tests
         {
             var tree = new FlareTree();
             var solver = Solver(tree.Network, tree.Thermo);
-            solver.PropertyCollection.OfType<EnumProperty>().Single(p => p.Description == Resources.EnergyBalKE).Value
-                = (int)KineticEnergyMethod.IncludeAllNotSeparators;
+            Setting<EnumProperty>(solver, Resources.EnergyBalKE).Value = (int)KineticEnergyMethod.IncludeAllNotSeparators;
             solver.Solve();
             Assert.False(((ISSUnitOp)tree.Drum.SolverUnitOp).IncludeKineticEnergy);
             Assert.True(((ISSUnitOp)tree.Header.SolverUnitOp).IncludeKineticEnergy);
@@ -129,7 +120,7 @@ namespace SSNetworkSolver.Tests
             Phase(pipe, 0).Temperature.Value = 300.0;
             var solver = Solver(network, thermo);
             ExcludeKineticEnergy(solver);
-            solver.PropertyCollection.OfType<BooleanProperty>().Single(p => p.Description == Resources.CheckChokedFlow).Value = checkChoking;
+            Setting<BooleanProperty>(solver, Resources.CheckChokedFlow).Value = checkChoking;
             solver.Solve();
 
             IPort outlet = pipe.PortCollection.Item(1);

@@ -7,16 +7,12 @@ using BelneLia.Hydraulics.Data;
 using BelneLia.Hydraulics.Framework;
 using BelneLia.Hydraulics.SSNetworkSolver;
 using Xunit;
+using static SSNetworkSolver.Tests.Networks;
 
 namespace SSNetworkSolver.Tests
 {
     public class SettingsTests
     {
-        private static T Setting<T>(BelneLia.Hydraulics.SSNetworkSolver.SSNetworkSolver solver, string description) where T : Property
-        {
-            return solver.PropertyCollection.OfType<T>().Single(p => p.Description == description);
-        }
-
         [Fact]
         public void HostEditsTheSettingsThroughTheDataProperties()
         {

@@ -82,7 +82,7 @@ namespace SSNetworkSolver.Tests
         {
             var tree = new FlareTree();
             var solver = Solver(tree.Network, tree.Thermo);
-            solver.PropertyCollection.OfType<IntegerProperty>().Single(p => p.Description == Resources.MaxInnerIter).Value = 1;
+            Setting<IntegerProperty>(solver, Resources.MaxInnerIter).Value = 1;
             var failure = Assert.Throws<Exception>(() => solver.Solve());
             Assert.Equal(Resources.SolveFailed, failure.Message);
             Assert.Equal(new[] { Resources.SolveFailed, Resources.FailedToSolveConvNet, Resources.InnerLoopFail, Resources.FailedToConverge },

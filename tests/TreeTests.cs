@@ -12,10 +12,8 @@ namespace SSNetworkSolver.Tests
         {
             var thermo = Methane();
             var network = new Network(thermo);
-            var pipe = network.Add(new PipeSegment("P1", 100.0, 0.1));
-            network.SpecifyFlow(pipe.PortCollection.Item(0), 1.0, 1.0);
+            var pipe = Line(network, 100.0, 1.0);
             Phase(pipe, 0).Temperature.Value = 300.0;
-            network.SpecifyPressure(pipe.PortCollection.Item(1), Atmospheric, 1.0);
             var solver = Solver(network, thermo);
             solver.Solve();
             Assert.Equal(Atmospheric, Pressure(pipe, 1), 6);
