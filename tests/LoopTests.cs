@@ -73,16 +73,21 @@ namespace SSNetworkSolver.Tests
             Assert.Equal(Atmospheric, Pressure(pipe, 1), 3);
         }
 
-        [Fact]
-        public void LoopThatCannotConvergeInOuterIterMaxFails()
+        [Theory]
+        [InlineData(NonLinearSolverMethod.LevenbergMarquardt_CPR, Resources.MaxIter)]
+        [InlineData(NonLinearSolverMethod.Newton, Resources.FailedToConverge)]
+        [InlineData(NonLinearSolverMethod.NewtonLineSearch, Resources.FailedToConverge)]
+        public void LoopThatCannotConvergeInOuterIterMaxFails(NonLinearSolverMethod method, string why)
         {
             var loop = new Loop();
             var solver = Solver(loop.Network, loop.Thermo);
+            solver.NonlinearSolver = method;
             solver.OuterPressureTolerance = 1e-300;
+            solver.OuterMassTolerance = 1e-300;
             solver.OuterIterMax = 2;
             var failure = Assert.Throws<Exception>(() => solver.Solve());
             Assert.Equal(Resources.SolveFailed, failure.Message);
-            Assert.Contains(solver.ArrayListFromExceptions(failure).Cast<Exception>(), e => e.Message == Resources.MaxIter);
+            Assert.Contains(solver.ArrayListFromExceptions(failure).Cast<Exception>(), e => e.Message == why);
         }
     }
 }

@@ -155,7 +155,11 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         mstep[nb] = 1000;
                     }
 
-                    NewtonLoop(xnew, f, n, 1.00, 0, mstep, UpperLimit, LowerLimit);
+                    if (NewtonLoop(xnew, f, n, 1.00, 0, mstep, UpperLimit, LowerLimit) != NLSolveStatus.Solved)
+                    {
+                        mErrorCallBack?.Invoke(mSolver);
+                        throw (new Exception(AHResources.Resources.FailedToConverge));
+                    }
 
                     break;
 
@@ -454,6 +458,11 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         mIterationCallBack?.Invoke(mSolver);
                         retcode = solver.SolveStep(AMOSSolverDirective.Continue, out info);
                     }
+                }
+
+                if (retcode != AMOSretcode.Success)
+                {
+                    throw (new Exception(AHResources.Resources.FailedToConverge));
                 }
             }
 
@@ -1409,6 +1418,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     retval = NLSolveStatus.Solved;
                     break;
                 }
+
+                // Not converged yet: a failure if the iterations run out.
+                retval = NLSolveStatus.Failed;
             }
             return retval;
         }
