@@ -97,6 +97,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 mVarTolerance = 0.0001;
                 mVariables = Vars;
                 mVariablesBuffer = new double[NumVars];
+                for (int i = 0; i < NumVars; i++)
+                {
+                    mVariablesBuffer[i] = double.NaN;   // Nothing evaluated yet: no value matches.
+                }
                 mDamper = 1.0;
                 mCheckersBuffer = new double[ROW];
                 mRng = rng;
@@ -997,7 +1001,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     int number = GetNumVars();
                     int number2 = GetNumEqns();
                     int k, i;
-                    double[,] matrix = new double[number, number2];
+                    double[,] matrix = new double[number2, number];
 
                     if (GetJacobianMatrix(matrix, true))
                     {
@@ -1090,7 +1094,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     int number = GetNumVars();
                     int number2 = GetNumEqns();
                     int k, i;
-                    double[,] matrix = new double[number, number2];
+                    double[,] matrix = new double[number2, number];
 
                     if (GetJacobianMatrix(matrix, false))
                     {
@@ -1207,6 +1211,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             {
                 save = mVariables[j].Value;
                 step = 0.001 * save;
+                if (step == 0.0)
+                {
+                    step = mJacobianMinStep;
+                }
                 if (Math.Abs(step) > maxstep)
                 {
                     step = maxstep;
