@@ -139,7 +139,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             if ((object)x == null | (object)y == null)
             {
-                throw new ArgumentNullException();
+                return ((object)x == (object)y);
             }
 
             try
@@ -156,7 +156,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 {
                     return false;
                 }
-                if (x.Value != y.Value)
+                if (!Equals(x.Variable?.Value, y.Variable?.Value))
                 {
                     return false;
                 }
@@ -174,29 +174,29 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             if ((object)x == null | (object)y == null)
             {
-                throw new ArgumentNullException();
+                return ((object)x != (object)y);
             }
 
             try
             {
-                if (x.Description == y.Description)
+                if (x.Description != y.Description)
                 {
-                    return false;
+                    return true;
                 }
-                if (ReferenceEquals(x.Port, y.Port))
+                if (!ReferenceEquals(x.Port, y.Port))
                 {
-                    return false;
+                    return true;
                 }
-                if (x.Type == y.Type)
+                if (x.Type != y.Type)
                 {
-                    return false;
+                    return true;
                 }
-                if (x.Value == y.Value)
+                if (!Equals(x.Variable?.Value, y.Variable?.Value))
                 {
-                    return false;
+                    return true;
                 }
 
-                return true;
+                return false;
             }
             catch (Exception e)
             {
@@ -209,7 +209,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             if (obj == null)
             {
-                throw new ArgumentNullException();
+                return false;
             }
 
             try
@@ -227,7 +227,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             try
             {
-                return mDescription.GetHashCode() ^ mPort.GetHashCode() ^ mVariable.GetHashCode();
+                return mDescription.GetHashCode() ^ (mPort == null ? 0 : mPort.GetHashCode()) ^ mType.GetHashCode();
             }
             catch (Exception e)
             {
