@@ -1,3 +1,4 @@
+using System.Linq;
 using AHResources;
 using BelneLia.Components.Utilities;
 using BelneLia.Hydraulics.Framework;
@@ -63,6 +64,16 @@ namespace SSNetworkSolver.Tests
             var throat = new FlareTree();
             throat.Valve.ThroatDiameter.Value = 0.12;
             Assert.Equal(string.Format(Resources.ThroatLargerThanPort, "Valve"), Refusal(throat, false));
+        }
+
+        [Fact]
+        public void SolveRefusesANegativePipeLength()
+        {
+            var tree = new FlareTree();
+            tree.Header.Length.Value = -100.0;
+            var solver = Solver(tree.Network, tree.Thermo);
+            var failure = Assert.Throws<System.Exception>(() => solver.Solve());
+            Assert.Contains(solver.ArrayListFromExceptions(failure).Cast<System.Exception>(), e => e.Message == Resources.InvalidLossCoeff);
         }
     }
 }

@@ -133,7 +133,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             mVariables[1] = new CEstimateVariable (this, CEstimateVariable.VarType.Pressure, "Pressure");
             mVariables[1].Variable = Phs.Pressure;
 
-            mVariables[2] = new CEstimateVariable (this, CEstimateVariable.VarType.Pressure, "Temperature");
+            mVariables[2] = new CEstimateVariable (this, CEstimateVariable.VarType.Temperature, "Temperature");
             mVariables[2].Variable = Phs.Temperature;
             
             mVariables[3] = new CEstimateVariable (this, CEstimateVariable.VarType.Enthalpy, "Enthalpy");

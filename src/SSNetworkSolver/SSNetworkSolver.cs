@@ -850,7 +850,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         TwoPhaseFactor = 1.0
                     };
 
-                    fstat = fest.ReEstimateTears(mForwardUnitOps, ref ftearsOld, true, false);
+                    fstat = fest.ReEstimateTears(ref mForwardUnitOps, ref ftearsOld, true, false);
                     if (fstat == InnerStatus.TearsMoved)
                     {
                         for (i = 0; i < mAllUnitOps.Count; i++)

@@ -168,7 +168,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 		internal double K
 		{
 			get	{try {return mK;}catch (Exception e){throw(e);}}
-			set	{try {if (mK < 0.0) {throw new Exception(AHResources.Resources.InvalidLossCoeff);} mK = value;}catch (Exception e){throw(e);}}
+			set	{try {if (value < 0.0) {throw new Exception(AHResources.Resources.InvalidLossCoeff);} mK = value;}catch (Exception e){throw(e);}}
 		}
 
 		//------------------------------------------------------------

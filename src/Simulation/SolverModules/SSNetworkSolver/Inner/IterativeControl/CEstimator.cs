@@ -724,7 +724,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         /// Re-estimates the flows from the current tears with a partial flow solution,
         /// re-analyses the network and reports whether the tears have moved.
         /// </summary>
-        internal SSNS.SSNetworkSolver.InnerStatus ReEstimateTears(ArrayList MyForward, ref ArrayList Tears,
+        internal SSNS.SSNetworkSolver.InnerStatus ReEstimateTears(ref ArrayList MyForward, ref ArrayList Tears,
                                                                     bool DoTears, bool DoOrder)
         {
             IFlowStream MyFlow = null;
