@@ -51,13 +51,15 @@ namespace SSNetworkSolver.Tests
             Assert.Equal(Flow(loop.Long, 0), solver.GetMinimumTearFlow(), 9);
         }
 
-        [Fact]
-        public void PipeBetweenTwoPressureBoundariesCarriesTheFlowOfTheFormula()
+        [Theory]
+        [InlineData(300000.0, 100.0)]
+        [InlineData(2000000.0, 1000.0)]
+        public void PipeBetweenTwoPressureBoundariesCarriesTheFlowOfTheFormula(double inlet, double length)
         {
             var thermo = Methane();
             var network = new Network(thermo);
-            var pipe = network.Add(new PipeSegment("P1", 100.0, 0.1));
-            network.SpecifyPressure(pipe.PortCollection.Item(0), 300000.0, 1.0);
+            var pipe = network.Add(new PipeSegment("P1", length, 0.1));
+            network.SpecifyPressure(pipe.PortCollection.Item(0), inlet, 1.0);
             network.SpecifyPressure(pipe.PortCollection.Item(1), Atmospheric, 1.0);
             Phase(pipe, 0).Temperature.Value = 300.0;
             Phase(pipe, 1).Temperature.Value = 300.0;
@@ -67,8 +69,8 @@ namespace SSNetworkSolver.Tests
             Assert.True(solver.IsSolvable(ref why), why);
             solver.Solve();
             double area = Math.PI * 0.1 * 0.1 / 4.0;
-            double expected = area * Math.Sqrt((300000.0 * 300000.0 - Atmospheric * Atmospheric) * MethaneMW
-                / (18.0 * IdealGasPropertyPackage.R * 300.0));
+            double expected = area * Math.Sqrt((inlet * inlet - Atmospheric * Atmospheric) * MethaneMW
+                / (0.18 * length * IdealGasPropertyPackage.R * 300.0));
             Assert.Equal(expected, Flow(pipe, 0), 0.005 * expected);
             Assert.Equal(Atmospheric, Pressure(pipe, 1), 3);
         }

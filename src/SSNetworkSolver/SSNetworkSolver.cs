@@ -1506,7 +1506,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                 if (fmindir == PortInOutEnum.Outlet)
                 {
-                    fcalcdir = CalcDirection.OutletCalcDir;
+                    fcalcdir = CalcDirection.InletCalcDir;
                 }
                 else if (fmindir == PortInOutEnum.Inlet)
                 {
