@@ -1942,7 +1942,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                                 SS.IUnitOp unit = null;
                                 frport.GetUnitOpConnected(0, ref unit);
                                 if (unit == null) frport.GetUnitOpConnected(1, ref unit);
-                                if (unit != null && culledSet.Add(unit))
+                                if (unit != null && fIterateCalcs.ContainsKey(unit) && culledSet.Add(unit))
                                 {
                                     fIterateCalcs[unit] += 1;
                                 }

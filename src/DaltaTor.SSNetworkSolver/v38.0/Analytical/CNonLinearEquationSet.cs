@@ -1211,13 +1211,13 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             {
                 save = mVariables[j].Value;
                 step = 0.001 * save;
-                if (step == 0.0)
-                {
-                    step = mJacobianMinStep;
-                }
                 if (Math.Abs(step) > maxstep)
                 {
                     step = maxstep;
+                }
+                if (step == 0.0)
+                {
+                    step = mJacobianMinStep;
                 }
 
                 mVariables[j].Value = save + step;
