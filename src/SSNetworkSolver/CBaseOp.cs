@@ -340,13 +340,13 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 		}
 
 		//------------------------------------------------------------
-		internal void InletPressureCalc(ref BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ChokeReport xx)
+		internal void InletPressureCalc(ref BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ChokeReport chokeReport)
 		{
 			UnitOp sinkUnitOp = null;
 			PropertyUtilities.FlashCalculationLevelEnum ePropFlashLevel = PropertyUtilities.FlashCalculationLevelEnum.FlashAtConstantEnthalpy;
 
-			double[] enthalpiImp = new double[2];
-			double[] PressurePointImp = new double[3] { -32767, -32767, -32767 };
+			double[] EnthalpyPoint = new double[2];
+			double[] PortEnthalpy = new double[3] { -32767, -32767, -32767 };
 			int i = -32767;
 			double[] flow = new double[2];
 			BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpMultiPort ssUnitOpMultiPort = null;
@@ -367,7 +367,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					(mSolver.Thermo as PropertyUtilities.IPhysicalPropertyPackage).FlashLevel = PropertyUtilities.FlashCalculationLevelEnum.FlashAtFixedEnthalpyAndPressure;
 				}
 
-				xx.IsChoked = false;
+				chokeReport.IsChoked = false;
 
 				numBasePorts = mPorts.GetUpperBound(0)+1;
 
@@ -376,7 +376,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					if (mUnitOp.SolverUnitOp is BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpTwoPort)
 					{
 						ssUnitOpTwoPort = mUnitOp.SolverUnitOp as BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpTwoPort;
-						ssUnitOpTwoPort.InletPressureCalc(ref xx);
+						ssUnitOpTwoPort.InletPressureCalc(ref chokeReport);
                         mDuty = (ssUnitOpTwoPort as BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOp).Duty;
 					}
 					else if (mUnitOp.SolverUnitOp is BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpMultiPort)
@@ -475,7 +475,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					for (i = 0; i <= 2; i++)
 					{
 						Port = mPorts[i].Port;
-						PressurePointImp[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
+						PortEnthalpy[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
 					}
 
 					if (numOutPorts == 2 && numInPorts == 1)
@@ -483,11 +483,11 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 						for (i = 0; i <= 1; i++)
 						{
 							Port = mPorts[outPorts[i]].Port;
-							Port.FlowStream.GetPhaseByID(0).Enthalpy.Value = PressurePointImp[outPorts[i]];
+							Port.FlowStream.GetPhaseByID(0).Enthalpy.Value = PortEnthalpy[outPorts[i]];
 							Port = mPorts[outPorts[1 - i]].Port;
-							Port.FlowStream.GetPhaseByID(0).Enthalpy.Value = PressurePointImp[outPorts[1 - i]];
+							Port.FlowStream.GetPhaseByID(0).Enthalpy.Value = PortEnthalpy[outPorts[1 - i]];
 							Port = mPorts[inPorts[0]].Port;
-							Port.FlowStream.GetPhaseByID(0).Enthalpy.Value = PressurePointImp[inPorts[0]];
+							Port.FlowStream.GetPhaseByID(0).Enthalpy.Value = PortEnthalpy[inPorts[0]];
 							ssUnitOpMultiPort.InletPressureCalc(outPorts[i], inPorts[0]);
 							Port = mPorts[outPorts[i]].Port;
 							PressurePoint[i] = Port.FlowStream.GetPhaseByID(0).Pressure.Value;
@@ -501,7 +501,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 							ssUnitOpMultiPort.InletPressureCalc(outPorts[0], inPorts[i]);
 							Port = mPorts[outPorts[0]].Port;
 							PressurePoint[i] = Port.FlowStream.GetPhaseByID(0).Pressure.Value;
-							enthalpiImp[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
+							EnthalpyPoint[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
 							Port = mPorts[inPorts[i]].Port;
 							flow[i] = Port.FlowStream.MassFlowrate.Value;
 						}
@@ -509,7 +509,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
 						PropertyUtilities.IPhase phase = mPorts[outPorts[0]].Port.FlowStream.GetPhaseByID(0);
 						phase.Pressure.Value = PressurePoint[0];
-						phase.Enthalpy.Value = enthalpiImp[0];
+						phase.Enthalpy.Value = EnthalpyPoint[0];
 
 						mPorts[outPorts[0]].AbsNetworkError = PressurePoint[0] - PressurePoint[1];
 						mPorts[outPorts[0]].RelNetworkError = (PressurePoint[0] - PressurePoint[1])/PressurePoint[0];
@@ -534,13 +534,13 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 		}
 
 		//------------------------------------------------------------
-		internal void OutletPressureCalc(ref BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ChokeReport xx)
+		internal void OutletPressureCalc(ref BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ChokeReport chokeReport)
 		{
 			UnitOp sinkUnitOp = null;
 			PropertyUtilities.FlashCalculationLevelEnum ePropFlashLevel = PropertyUtilities.FlashCalculationLevelEnum.FlashAtConstantEnthalpy;
 
-			double[] enthalpiImp = new double[2];
-			double[] PressurePointImp = new double[3] { -32767, -32767, -32767 };
+			double[] EnthalpyPoint = new double[2];
+			double[] PortEnthalpy = new double[3] { -32767, -32767, -32767 };
 			int i = -32767;
 			double[] flow = new double[2];
 			BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpMultiPort ssUnitOpMultiPort = null;
@@ -561,7 +561,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					(mSolver.Thermo as PropertyUtilities.IPhysicalPropertyPackage).FlashLevel = PropertyUtilities.FlashCalculationLevelEnum.FlashAtFixedEnthalpyAndPressure;
 				}
 
-				xx.IsChoked = false;
+				chokeReport.IsChoked = false;
 
 				nNumBasePorts = mPorts.GetUpperBound(0)+1;
 
@@ -570,7 +570,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					if (mUnitOp.SolverUnitOp is BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpTwoPort)
 					{
 						ssUnitOpTwoPort = mUnitOp.SolverUnitOp as BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpTwoPort;
-						ssUnitOpTwoPort.OutletPressureCalc(ref xx);
+						ssUnitOpTwoPort.OutletPressureCalc(ref chokeReport);
                         mDuty = (ssUnitOpTwoPort as BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOp).Duty;
 
 					}
@@ -670,7 +670,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					for (i = 0; i <= 2; i++)
 					{
 						Port = mPorts[i].Port;
-						PressurePointImp[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
+						PortEnthalpy[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
 					}
 
 					if (nNumOutPorts == 2 && nNumInPorts == 1)
@@ -680,7 +680,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 							ssUnitOpMultiPort.OutletPressureCalc(iOutPorts[i], iInPorts[0]);
 							Port = mPorts[iInPorts[0]].Port;
 							PressurePoint[i] = Port.FlowStream.GetPhaseByID(0).Pressure.Value;
-							enthalpiImp[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
+							EnthalpyPoint[i] = Port.FlowStream.GetPhaseByID(0).Enthalpy.Value;
 							Port = mPorts[iInPorts[i]].Port;
 							flow[i] = Port.FlowStream.MassFlowrate.Value;
 						}
@@ -688,7 +688,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
 						PropertyUtilities.IPhase phase = mPorts[iInPorts[0]].Port.FlowStream.GetPhaseByID(0);
 						phase.Pressure.Value = PressurePoint[0];
-						phase.Enthalpy.Value = enthalpiImp[0];
+						phase.Enthalpy.Value = EnthalpyPoint[0];
 
 						mPorts[iInPorts[0]].AbsNetworkError = PressurePoint[0] - PressurePoint[1];
 						mPorts[iInPorts[0]].RelNetworkError = (PressurePoint[0] - PressurePoint[1])/PressurePoint[0];

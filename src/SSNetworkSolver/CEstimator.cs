@@ -739,8 +739,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             double tmp = SSConstants.M_EMPTY;
             BelneLia.Hydraulics.SSNetworkSolver.CEstimateVariable Value = null;
 
-            ArrayList t1 = new ArrayList();
-            ArrayList t2 = new ArrayList();
+            ArrayList NewTears = new ArrayList();
+            ArrayList NewForward = new ArrayList();
             SSNS.SSNetworkSolver.InnerStatus Result = SSNS.SSNetworkSolver.InnerStatus.OK;
             
  
@@ -798,7 +798,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     }
                 }
 
-                if(!AnalyseEstimates(t2, t1, true, DoOrder))
+                if(!AnalyseEstimates(NewForward, NewTears, true, DoOrder))
                 {
                     Result = SSNS.SSNetworkSolver.InnerStatus.Recycle;
                 }
@@ -817,7 +817,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     }  
 
                     NumSpecPort = Tears.Count;      //To Use NumSpecPort here as a variable....
-                    j = t1.Count;
+                    j = NewTears.Count;
 
                     if (NumSpecPort != j)
                     {
@@ -830,7 +830,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             				bool MyChange = true;
                             for (i = 0; i < j; i++)
                             {
-                                if (((CTear)Tears[IterPress]).Port.Name.Equals(((CTear)t1[i]).Port.Name))
+                                if (((CTear)Tears[IterPress]).Port.Name.Equals(((CTear)NewTears[i]).Port.Name))
                                 {
                                     MyChange = false;
                                 }
@@ -848,11 +848,11 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     {
                         if(DoTears)
                         {
-                            Tears = t1;
+                            Tears = NewTears;
                         }
                         if(DoOrder)
                         {
-                            MyForward = t2;
+                            MyForward = NewForward;
                         }
                     }
                 }

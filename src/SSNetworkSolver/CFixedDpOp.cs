@@ -104,7 +104,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
             int i = -32767;// Used in unrolled loops
 
-            int numberOfNoneZeroMochFlows = -32767;//Used to count the number of streams whose mass flow estimate is not zero, this used to determine if there are redunancies in the molar balance equation
+            int numberOfNonZeroMolarFlows = -32767;//Used to count the number of streams whose mass flow estimate is not zero, this used to determine if there are redunancies in the molar balance equation
             int firstNonZeroIndex = -32767;//Used to track the port with the first non-zero mass flow estimate
             int lastNonZeroIndex = -32767;//Used to track the port with the last non-zero mass flow estimate
 
@@ -114,7 +114,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             IPort[] ports = null;
             IFlowStream[] flowStreams = null;
 
-            double localMassFlow = 0;
+            double directionMultiplier = 0;
 
             try
             {
@@ -158,31 +158,31 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 else
                 {
 
-                    numberOfNoneZeroMochFlows = 0;
+                    numberOfNonZeroMolarFlows = 0;
                     firstNonZeroIndex = -1;
                     for (i = 0; i < numPorts; i++)
                     {
 
                         port = mPorts[i];
-                        localMassFlow = this.PortDirectionMultiplier(i); ;
+                        directionMultiplier = this.PortDirectionMultiplier(i); ;
 
-                        if (localMassFlow * ports[i].FlowStream.MassFlowrate.Value > 0.0)
+                        if (directionMultiplier * ports[i].FlowStream.MassFlowrate.Value > 0.0)
                         {
 
-                            multipliers[i] = localMassFlow;
+                            multipliers[i] = directionMultiplier;
                         }
                         else
                         {
 
-                            multipliers[i] = localMassFlow;
-                            numberOfNoneZeroMochFlows = numberOfNoneZeroMochFlows + 1;
-                            if (numberOfNoneZeroMochFlows == 1)
+                            multipliers[i] = directionMultiplier;
+                            numberOfNonZeroMolarFlows = numberOfNonZeroMolarFlows + 1;
+                            if (numberOfNonZeroMolarFlows == 1)
                             {
 
                                 firstNonZeroIndex = i;
                             }
 
-                            if (numberOfNoneZeroMochFlows == 2)
+                            if (numberOfNonZeroMolarFlows == 2)
                             {
 
                                 lastNonZeroIndex = i;
@@ -207,7 +207,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
 
                     //If the molar flow rate on the current stream arent zero on mutiple ports, then add an equality equation
-                    if (numberOfNoneZeroMochFlows > 1)
+                    if (numberOfNonZeroMolarFlows > 1)
                     {
 
                         //In this case, all of the flow rates are equal

@@ -286,9 +286,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                             throw (new Exception(AHResources.Resources.UnexpectedTermination));
                         }
 
-                        object jacInkInfo;
-                        myExtTable.GetInfo("InJacobian", out jacInkInfo);
-                        if (jacInkInfo == null)
+                        object jacInInfo;
+                        myExtTable.GetInfo("InJacobian", out jacInInfo);
+                        if (jacInInfo == null)
                         {
                             mOuterIters++;
                             mSolver.OuterLastIter = mOuterIters;
@@ -1161,7 +1161,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             double maxstep = -32767;
             string mTxt;
             double save = -32767, step = -32767;
-            bool gtemp = false;
+            bool sameVariables = false;
 
             mTxt = AHResources.Resources.JacobianTxt;
             DiagnosticMessage(mTxt, SolverMessageTypeEnum.sNotification,
@@ -1170,16 +1170,16 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             np = GetNumVars();
             NumEqns = GetNumEqns();
 
-            gtemp = true;
+            sameVariables = true;
             for (i = 0; i < np; i++)
             {
                 if (mVariables[i].Value != mVariablesBuffer[i])
                 {
-                    gtemp = false;
+                    sameVariables = false;
                     break;
                 }
             }
-            if (!gtemp)
+            if (!sameVariables)
             {
                 EvaluateFunction(mResiduals, mCheckers);
             }
@@ -1510,7 +1510,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             NLSolveStatus retval = NLSolveStatus.Solved;
 
-            double iXX, A, B, disc, rtemp, alam2, alam, lambda_limit;
+            double minAlamFraction, A, B, disc, rtemp, alam2, alam, lambda_limit;
             double fprev = 0.0, alam1 = 1.0;
             double temp, test, tmplam, temp_fprev;
             int i;
@@ -1522,7 +1522,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             DiagnosticMessage(mTxt, SolverMessageTypeEnum.sNotification,
                               "Loop", true, false);
 
-            iXX = 0.1;
+            minAlamFraction = 0.1;
 
             lambda_limit = 0.0001;
 
@@ -1558,9 +1558,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             alam = mDamper;
             alam2 = alam;
 
-            bool WhileEqupm1 = true;
+            bool searching = true;
 
-            while (WhileEqupm1)
+            while (searching)
             {
                 Constrained = false;
 
@@ -1616,13 +1616,13 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     Check = true;
                     retval = NLSolveStatus.Solved;
 
-                    WhileEqupm1 = false;
+                    searching = false;
                     break;
                 }
                 else if (f <= fold + AbsStep * alam * fp)
                 {
                     retval = NLSolveStatus.Solved;
-                    WhileEqupm1 = false;
+                    searching = false;
                     break;
                 }
                 else
@@ -1668,7 +1668,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 }
                 alam1 = alam;
                 fprev = f;
-                alam = Math.Max(tmplam, iXX * alam);
+                alam = Math.Max(tmplam, minAlamFraction * alam);
             }
 
 

@@ -1011,9 +1011,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 iBal = 0;
                 j = mReverseUnitOps.Count;
                 mForwardUnitOps.Clear();
-                ArrayList preFo = new ArrayList();
+                ArrayList prevTearTees = new ArrayList();
                 for (i = 0; i < mTearTees.Count; i++)
-                    preFo.Add(mTearTees[i]);
+                    prevTearTees.Add(mTearTees[i]);
                 mTearTees.Clear();
 
                 do
@@ -1067,14 +1067,14 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         } while (iBal != UnBal);
                     }
                 }
-                if (mTearTees.Count > 0 && preFo.Count > 0)
+                if (mTearTees.Count > 0 && prevTearTees.Count > 0)
                 {
                     for (i = 0; i < mTearTees.Count; i++)
                     {
                         bool same = false;
-                        for (int r = 0; r < preFo.Count; r++)
+                        for (int r = 0; r < prevTearTees.Count; r++)
                         {
-                            if ((CBaseOp)mTearTees[i] == (CBaseOp)preFo[r])
+                            if ((CBaseOp)mTearTees[i] == (CBaseOp)prevTearTees[r])
                             {
                                 same = true;
                                 break;
@@ -1573,14 +1573,14 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             double fmaxenergyerr = -32767.0;
             PU.FlashCalculationLevelEnum origFlvl = PU.FlashCalculationLevelEnum.Spec;            
             CNetworkPort fnetprt = null;
-            double fdelp = -32767.0;
+            double fdelduty = -32767.0;
             int i = -32767, k = -32767, fidx = -32767, fsiz = -32767;
             CNetworkPortError fnetperr = null;
             PU.IPhase fphs = null;
             SS.IPort frport = null;
             SSEO.ISSUnitOp fssop = null;
             PU.IFlowStream fstm = null;
-            string sCul = "";
+            string sUnitType = "";
             Dictionary<SS.IUnitOp, int> fIterateCalcs = new Dictionary<SS.IUnitOp, int>();
             fsiz = mPorts.Count;
 
@@ -1964,22 +1964,22 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                             
                             if (fcalc.Duty > fcalc.DutyPrev || fcalc.DutyPrev == 0)
                             {
-                                fdelp = Math.Abs((fcalc.Duty - fcalc.DutyPrev) / (fcalc.Duty));
+                                fdelduty = Math.Abs((fcalc.Duty - fcalc.DutyPrev) / (fcalc.Duty));
                             }
                             else
                             {
-                                fdelp = Math.Abs((fcalc.Duty - fcalc.DutyPrev) / (fcalc.DutyPrev));
+                                fdelduty = Math.Abs((fcalc.Duty - fcalc.DutyPrev) / (fcalc.DutyPrev));
                             }
 
                             // Set Max error..
 
-                            if (Math.Abs(fdelp) >= fmaxenergyerr)
+                            if (Math.Abs(fdelduty) >= fmaxenergyerr)
                             {
-                                fmaxenergyerr = Math.Abs(fdelp);
+                                fmaxenergyerr = Math.Abs(fdelduty);
                                 this.mInnerLastDutyError = fmaxenergyerr;
                             }
 
-                            if (Math.Abs(fdelp) > mInnerDutyTol)
+                            if (Math.Abs(fdelduty) > mInnerDutyTol)
                             {
                                 allDutyConv = false;
                             }
@@ -2020,8 +2020,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 for (i = 0; i < fsiz; i++)
                 {
                     fcalc = (CBaseOp)mReverseUnitOps[i];
-                    fcalc.UnitOp.WhatTypeUnitOp(ref sCul);
-                    if (sCul == "PipeSegment")
+                    fcalc.UnitOp.WhatTypeUnitOp(ref sUnitType);
+                    if (sUnitType == "PipeSegment")
                     {
                         fstm = fcalc.UnitOp.PointValues[0].FlowStream;
                         frport = fcalc.UnitOp.PortCollection.Item(0);
@@ -2270,17 +2270,17 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     else if (frport.PortType == PortDirectionEnum.Outlet)
                     {
                         bool flowgoingin = false;
-                        SS.IUnitOp fport = null;
-                        frport.GetUnitOpConnected(0, ref fport);
+                        SS.IUnitOp fop = null;
+                        frport.GetUnitOpConnected(0, ref fop);
 
-                        if (fport == null)
+                        if (fop == null)
                         {
-                            frport.GetUnitOpConnected(1, ref fport);
+                            frport.GetUnitOpConnected(1, ref fop);
                         }
 
-                        if (fport != null)
+                        if (fop != null)
                         {
-                            if (fport.PortCollection.Item(0) == frport)
+                            if (fop.PortCollection.Item(0) == frport)
                             {
                                 if (fstm.MassFlowrate.Value > 0.0)
                                 {
@@ -2289,7 +2289,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                             }
                             else
                             {
-                                if (fport.PortCollection.Item(1) == frport)
+                                if (fop.PortCollection.Item(1) == frport)
                                 {
                                     if (fstm.MassFlowrate.Value < 0.0)
                                     {
@@ -3850,7 +3850,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
             int k, fact;
             SS.IUnitOp fremop;
-            string mLocation;
+            string sType;
 
             if (Level == 1)
             {
@@ -3859,10 +3859,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 {
                     fremop = ((CBaseOp)(mReverseUnitOps[k])).UnitOp;
 
-                    mLocation = "";
-                    fremop.WhatTypeUnitOp(ref mLocation);
+                    sType = "";
+                    fremop.WhatTypeUnitOp(ref sType);
 
-                    if (mLocation == "PipeSegment")
+                    if (sType == "PipeSegment")
                     {
                         fflow = fremop.PortCollection.Item(0).FlowStream.MassFlowrate.Value * 3600.0;
                         fmw = fremop.PortCollection.Item(0).FlowStream.GetPhaseByID(0).MolecularWeight.Value;
@@ -3883,7 +3883,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             int n, j;
             CTear ftear = null;
-            string fmsg = "", Stat = "";
+            string fmsg = "", sType = "";
 
             if (Level == 1 && mTears.Count != 0)
             {
@@ -3904,8 +3904,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                     if (inUnit != null)
                     {
-                        inUnit.WhatTypeUnitOp(ref Stat);
-                        if (Stat == "T_Junction")
+                        inUnit.WhatTypeUnitOp(ref sType);
+                        if (sType == "T_Junction")
                         {
                             preTee = outUnit;
                         }
@@ -3916,8 +3916,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     }
                     else if (outUnit != null)
                     {
-                        outUnit.WhatTypeUnitOp(ref Stat);
-                        if (Stat == "T_Junction")
+                        outUnit.WhatTypeUnitOp(ref sType);
+                        if (sType == "T_Junction")
                         {
                             preTee = inUnit;
                         }
@@ -4013,17 +4013,17 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             if (!fstm.MassFlowrate.IsUnknown)
             {
                 bool flowgoingin = false;
-                SS.IUnitOp fport = null;
-                frport.GetUnitOpConnected(0, ref fport);
+                SS.IUnitOp fop = null;
+                frport.GetUnitOpConnected(0, ref fop);
 
-                if (fport == null)
+                if (fop == null)
                 {
-                    frport.GetUnitOpConnected(1, ref fport);
+                    frport.GetUnitOpConnected(1, ref fop);
                 }
 
-                if (fport != null)
+                if (fop != null)
                 {
-                    if (fport.PortCollection.Item(0) == frport)
+                    if (fop.PortCollection.Item(0) == frport)
                     {
                         if (fstm.MassFlowrate.Value > 0.0)
                         {
@@ -4032,7 +4032,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     }
                     else
                     {
-                        if (fport.PortCollection.Item(1) == frport)
+                        if (fop.PortCollection.Item(1) == frport)
                         {
                             if (fstm.MassFlowrate.Value < 0.0)
                             {
@@ -4122,33 +4122,33 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 {
                     fTear = (CTear)(mTears[i]);
                     SS.IUnitOp tOp = null;
-                    SS.IUnitOp backPort = null, forwardPort = null;
+                    SS.IUnitOp backOp = null, forwardOp = null;
 
-                    fTear.Port.Port.GetUnitOpConnected(0, ref backPort);
-                    fTear.Port.Port.GetUnitOpConnected(1, ref forwardPort);
+                    fTear.Port.Port.GetUnitOpConnected(0, ref backOp);
+                    fTear.Port.Port.GetUnitOpConnected(1, ref forwardOp);
 
-                    if (backPort != null)
+                    if (backOp != null)
                     {
-                        backPort.WhatTypeUnitOp(ref sType);
+                        backOp.WhatTypeUnitOp(ref sType);
                         if (sType == "T_Junction")
                         {
-                            tOp = backPort;
+                            tOp = backOp;
                         }
                         else
                         {
-                            tOp = forwardPort;
+                            tOp = forwardOp;
                         }
                     }
-                    else if (forwardPort != null)
+                    else if (forwardOp != null)
                     {
-                        forwardPort.WhatTypeUnitOp(ref sType);
+                        forwardOp.WhatTypeUnitOp(ref sType);
                         if (sType == "T_Junction")
                         {
-                            tOp = forwardPort;
+                            tOp = forwardOp;
                         }
                         else
                         {
-                            tOp = backPort;
+                            tOp = backOp;
                         }
                     }
 
