@@ -496,7 +496,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 					}
 					else if (numOutPorts == 1 && numInPorts == 2)
 					{
-						for (i = numInPorts - 1; i >= 0; i += -1)
+						for (i = numInPorts - 1; i >= 0; i--)
 						{
 							ssUnitOpMultiPort.InletPressureCalc(outPorts[0], inPorts[i]);
 							Port = mPorts[outPorts[0]].Port;

@@ -3,7 +3,6 @@ using System.Collections;
 
 using BelneLia.Hydraulics.Framework;
 using BelneLia.Hydraulics.PropertyUtilities;
-using BelneLia.Hydraulics.SSNetworkSolver;
 
 using SSNS = BelneLia.Hydraulics.SSNetworkSolver;
 

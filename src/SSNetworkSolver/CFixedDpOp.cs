@@ -164,7 +164,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     {
 
                         port = mPorts[i];
-                        directionMultiplier = this.PortDirectionMultiplier(i); ;
+                        directionMultiplier = this.PortDirectionMultiplier(i);
 
                         if (directionMultiplier * ports[i].FlowStream.MassFlowrate.Value > 0.0)
                         {
@@ -260,8 +260,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             try
             {
 
-                numPorts = (int)mPorts.GetUpperBound(0) + 1;
-                double[] multipliers = new Double[numPorts];
+                numPorts = mPorts.GetUpperBound(0) + 1;
                 portHasFixedRatio = new Boolean[numPorts];
 
 
@@ -326,7 +325,6 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                         coef = new CLinearEquationCoefficient();
                         port = mPorts[i];
-                        IPort ip = port.Port;
                         coef.Value = this.PortDirectionMultiplier(i);
                         coef.VarIndex = port.Index * mSolver.VariableBlockSize;
                         LinearEquation.Coeffs.Add(coef);
@@ -398,7 +396,6 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             CLinearEquationCoefficient coef = null;//Used to add coefficients to the newly created linear Equation
 
             CLinearEquation LinearEquation = null;//Used to create and store the newly created Linear Equation
-            Boolean[] portHasFixedRatio = new Boolean[3];//Used to indicate if a port has a fixed ratio, true indicates the port has a fixed dP, false means that the port does not have a fixed ratio
             CNetworkPort port = null;//Used to index and pull the relavent information from port data
 
             int i = -32767;// Used in unrolled loops
@@ -414,8 +411,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             try
             {
 
-                numPorts = (int)mPorts.GetUpperBound(0) + 1;
-                double[] multipliers = new Double[numPorts];
+                numPorts = mPorts.GetUpperBound(0) + 1;
 
 
                 phases = new IPhase[numPorts];
@@ -463,7 +459,6 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                         coef = new CLinearEquationCoefficient();
                         port = mPorts[i];
-                        IPort ip = port.Port;
                         coef.Value = this.PortDirectionMultiplier(i);
                         coef.VarIndex = port.Index * mSolver.VariableBlockSize;
                         LinearEquation.Coeffs.Add(coef);

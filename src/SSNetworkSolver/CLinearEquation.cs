@@ -425,7 +425,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 numrows = this.mVariables.GetUpperBound(0) + 1;
                 for (var i = 0; i < numrows; i++)
                 {
-                    v = (CEstimateVariable)this.mVariables[i];
+                    v = this.mVariables[i];
                     if (FoundVar[i])
                     {
                         if (!this.mInverse)

@@ -1438,7 +1438,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             AMOSLinear.LinearSolver solver = new LinearSolver("aos_ma48.dll", mAMOSlog);
 
-            IAMOSParameterTable myTableInLine = (IAMOSParameterTable)(solver);
+            IAMOSParameterTable myTableInLine = solver;
             myTableInLine.SetParameter("ScaleMatrix", 1);
 
             int i = 0, j = 0, nnz = 0;

@@ -682,7 +682,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 j = mVariables.GetUpperBound(0) + 1;
                 for (i = 0; i < j; i++)
                 {
-                    fvar = (CEstimateVariable)mVariables[i];
+                    fvar = mVariables[i];
                     if (fvar.Port.Port == MyPt && fvar.Type == MyVt)
                     {
                         return fvar;
@@ -707,7 +707,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 j = mVariables.GetUpperBound(0) + 1;
                 for (i = 0; i < j; i++)
                 {
-                    fvar = (CEstimateVariable)mVariables[i];
+                    fvar = mVariables[i];
                     if (fvar.Port == MyPt && fvar.Type == MyVt)
                     {
                         return fvar;
@@ -1074,7 +1074,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         bool same = false;
                         for (int r = 0; r < prevTearTees.Count; r++)
                         {
-                            if ((CBaseOp)mTearTees[i] == (CBaseOp)prevTearTees[r])
+                            if (mTearTees[i] == prevTearTees[r])
                             {
                                 same = true;
                                 break;
@@ -2094,9 +2094,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                             if (fnetprt.AbsNetworkError != 0.0 && fnetprt.AbsNetworkError != PU.RealValue.FEMPTY)
                             {
-                                Errors[(int)fidx] = fnetprt.AbsNetworkError;
+                                Errors[fidx] = fnetprt.AbsNetworkError;
                                 if (RelErrors != null)
-                                    RelErrors[(int)fidx] = fnetprt.RelNetworkError;
+                                    RelErrors[fidx] = fnetprt.RelNetworkError;
                                 fidx = fidx + 1;
                             }
                         }
