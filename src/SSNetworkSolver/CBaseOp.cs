@@ -346,7 +346,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 			PropertyUtilities.FlashCalculationLevelEnum ePropFlashLevel = PropertyUtilities.FlashCalculationLevelEnum.FlashAtConstantEnthalpy;
 
 			double[] EnthalpyPoint = new double[2];
-			double[] PortEnthalpy = new double[3] { -32767, -32767, -32767 };
+			double[] PortEnthalpy = new double[3] { SSConstants.M_EMPTY, SSConstants.M_EMPTY, SSConstants.M_EMPTY };
 			int i = -32767;
 			double[] flow = new double[2];
 			BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpMultiPort ssUnitOpMultiPort = null;
@@ -540,7 +540,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 			PropertyUtilities.FlashCalculationLevelEnum ePropFlashLevel = PropertyUtilities.FlashCalculationLevelEnum.FlashAtConstantEnthalpy;
 
 			double[] EnthalpyPoint = new double[2];
-			double[] PortEnthalpy = new double[3] { -32767, -32767, -32767 };
+			double[] PortEnthalpy = new double[3] { SSConstants.M_EMPTY, SSConstants.M_EMPTY, SSConstants.M_EMPTY };
 			int i = -32767;
 			double[] flow = new double[2];
 			BelneLia.Hydraulics.InterfacesForSteadyStateUnitOp.ISSUnitOpMultiPort ssUnitOpMultiPort = null;

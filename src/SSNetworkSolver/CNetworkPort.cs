@@ -60,15 +60,15 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
          
          try {
 	    	 mErrorHistory = new ArrayList ();
-	      	 mKineticEnthalpy = -32767.0;
-	      	 mKludge = -32767.0;
-	      	 mAbsNetworkError = -32767.0;
-	      	 mRelNetworkError = -32767.0;
+	      	 mKineticEnthalpy = RealValue.FEMPTY;
+	      	 mKludge = RealValue.FEMPTY;
+	      	 mAbsNetworkError = RealValue.FEMPTY;
+	      	 mRelNetworkError = RealValue.FEMPTY;
 	      	 mPort = Prt;
 	      	 mSolver = Slvr;
 	      	 mVariables = null;
-	      	 mPressure = -32767.0;
-	      	 mPressureSpec = -32767.0;
+	      	 mPressure = RealValue.FEMPTY;
+	      	 mPressureSpec = RealValue.FEMPTY;
 	      	 mName = "";
 	      	 mHasMassEstimate = false;
 	      	 mIsChokedBoundary = false;
@@ -158,7 +158,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
       internal double NewPressureFromHistory (double Proposed)
       {
          CNetworkPortError LastHistEntry = null;
-         double New = -32767.0;
+         double New = RealValue.FEMPTY;
 
          try {
             if (IsChokedBoundary)
@@ -416,7 +416,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
       {
          get
          {
-            double Last = -32767.0;
+            double Last = RealValue.FEMPTY;
 
             try
             {

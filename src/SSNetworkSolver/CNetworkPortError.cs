@@ -21,8 +21,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 		/// </summary>
 		internal CNetworkPortError ()
 		{
-			mError = -32767.0;
-			mPressure = -32767.0;
+			mError = RealValue.FEMPTY;
+			mPressure = RealValue.FEMPTY;
 		}
 
 		/// <summary>

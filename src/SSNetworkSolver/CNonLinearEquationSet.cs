@@ -114,7 +114,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         private double GetSumErrorSquares()
         {
             int i = -32767, j = -32767;
-            double se = -32767;
+            double se = RealValue.FEMPTY;
 
             try
             {
@@ -187,13 +187,13 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             // Declarations.
             IAMOSNonLinearEquationSolverFactory solver_fact = null;
-            double HMAX_original = -32767, J_factor = -32767;
+            double HMAX_original = RealValue.FEMPTY, J_factor = RealValue.FEMPTY;
             int i = -32767, jJ = -32767, k = -32767, m = -32767, n = -32767;
             double[] rold = null;
             int info = -32767, number2 = -32767;
             AMOSretcode retcode = AMOSretcode.UnknownStatus;
             bool nonlerr = false;
-            double se = -32767, se0 = -32767, se1 = -32767, se2 = -32767, tol = -32767, big = -32767, temp = -32767;
+            double se = RealValue.FEMPTY, se0 = RealValue.FEMPTY, se1 = RealValue.FEMPTY, se2 = RealValue.FEMPTY, tol = RealValue.FEMPTY, big = RealValue.FEMPTY, temp = RealValue.FEMPTY;
 
             try
             {
@@ -1158,9 +1158,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         {
             // Declarations.
             int np = -32767, NumEqns = -32767, i = -32767, k = -32767;
-            double maxstep = -32767;
+            double maxstep = RealValue.FEMPTY;
             string mTxt;
-            double save = -32767, step = -32767;
+            double save = RealValue.FEMPTY, step = RealValue.FEMPTY;
             bool sameVariables = false;
 
             mTxt = AHResources.Resources.JacobianTxt;

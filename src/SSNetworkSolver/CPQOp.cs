@@ -15,7 +15,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 			{
 				mK = 0.0;
 				mPorts = new CNetworkPort[2];
-				mGuessFlow = -32767;
+				mGuessFlow = SSConstants.M_EMPTY;
 			}
 			catch (Exception exc)
 			{

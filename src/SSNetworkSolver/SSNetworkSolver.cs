@@ -35,11 +35,11 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         private double mOuterDamper = 1.0;
         InfoCallBackType mInnerErrorCallBack = null;
         InfoCallBackType mInnerIterationCallBack = null;
-        private double mInnerLastError = -32767.0;
-        private double mInnerLastDutyError = -32767.0;
+        private double mInnerLastError = PU.RealValue.FEMPTY;
+        private double mInnerLastDutyError = PU.RealValue.FEMPTY;
         private int mInnerLastIter = -32767;
         private double mInnerTol = 0.0001, mInnerDutyTol = 0.01, mJacobianMaxStep = 1.0, mJacobianMinStep = 0.0001;
-        private double mOuterLastError = -32767.0;
+        private double mOuterLastError = PU.RealValue.FEMPTY;
         InfoCallBackType mOuterErrorCallBack = null;
         InfoCallBackType mOuterIterationCallBack = null;
         private int mOuterLastIter = -32767;
@@ -146,10 +146,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
             mOuterStatus = new StatusCallBackType(this.OuterStatus);
 
-            mInnerLastError = -32767.0;
-            mInnerLastDutyError = -32767.0;
+            mInnerLastError = PU.RealValue.FEMPTY;
+            mInnerLastDutyError = PU.RealValue.FEMPTY;
             mInnerLastIter = -32767;
-            mOuterLastError = -32767.0;
+            mOuterLastError = PU.RealValue.FEMPTY;
             mOuterLastIter = -32767;
 
             ((solverStatus[0]) as Data.IntegerProperty).Value = mInnerLastIter;
@@ -465,10 +465,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
                 mMustAbort = false;
                 FunctionCallCount = 0;
-                mInnerLastError = -32767.0;
-                mInnerLastDutyError = -32767.0;
+                mInnerLastError = PU.RealValue.FEMPTY;
+                mInnerLastDutyError = PU.RealValue.FEMPTY;
                 mInnerLastIter = -32767;
-                mOuterLastError = -32767.0;
+                mOuterLastError = PU.RealValue.FEMPTY;
                 mOuterLastIter = -32767;
                 mModelType = ModelType.Unknown;
 
@@ -899,7 +899,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
         internal void Balance(bool forceExcludeKE, bool includeSonicCorrectionToKE, Random rng)
         {
-            double fflow = -32767.0;
+            double fflow = PU.RealValue.FEMPTY;
             CNetworkPort fnetprt = null;
             int i = -32767, j = -32767;
             CBaseOp fcalc = null;
@@ -1565,15 +1565,15 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
         /// </summary>
         public void SolverFunction(bool InJacobian, double[] Errors, double[] RelErrors, Random rng)
         {
-            double ferr = -32767.0;
+            double ferr = PU.RealValue.FEMPTY;
             Hydraulics.InterfacesForSteadyStateUnitOp.ChokeReport fcr;
             CBaseOp fcalc = null;
             bool allConv = false, allDutyConv = false;
-            double fmaxerr = -32767.0;
-            double fmaxenergyerr = -32767.0;
+            double fmaxerr = PU.RealValue.FEMPTY;
+            double fmaxenergyerr = PU.RealValue.FEMPTY;
             PU.FlashCalculationLevelEnum origFlvl = PU.FlashCalculationLevelEnum.Spec;            
             CNetworkPort fnetprt = null;
-            double fdelduty = -32767.0;
+            double fdelduty = PU.RealValue.FEMPTY;
             int i = -32767, k = -32767, fidx = -32767, fsiz = -32767;
             CNetworkPortError fnetperr = null;
             PU.IPhase fphs = null;
@@ -1830,7 +1830,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                                     }
                                     foreach (SS.IPointValue pv in fcalc.UnitOp.PointValues)
                                     {
-                                        pv.FlowStream.GetPhaseByID(0).Pressure.Value = -32767.0;
+                                        pv.FlowStream.GetPhaseByID(0).Pressure.Value = PU.RealValue.FEMPTY;
                                     }
                                 }
 
@@ -2195,7 +2195,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     if (fnetp.Port.PortType == PortDirectionEnum.Outlet)
                     {
                         // Finally.. set the outlet pressure..
-                        if (fnetp.PressureSpec == -32767.0)
+                        if (fnetp.PressureSpec == PU.RealValue.FEMPTY)
                         {
                             throw new Exception(rstr.MissingPSpec);
                         }
@@ -2307,7 +2307,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                             k = fphs.NumberOfCompounds;
                             for (j = 0; j < k; j++)
                             {
-                                fphs.ComponentMoleFractions[j].Value = -32767.0;
+                                fphs.ComponentMoleFractions[j].Value = PU.RealValue.FEMPTY;
                             }
                         }
                     }
@@ -2324,7 +2324,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         k = fphs.NumberOfCompounds;
                         for (j = 0; j < k; j++)
                         {
-                            fphs.ComponentMoleFractions[j].Value = -32767.0;
+                            fphs.ComponentMoleFractions[j].Value = PU.RealValue.FEMPTY;
                         }
                     }
                     fphs.Temperature.Erase();
