@@ -186,8 +186,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
 								if (UnitOpAtPort != null)
 								{
-									CBaseOp TearTee = Solver.GetCalcUnitOp(UnitOpAtPort);
-									if (TearTee.IsBalanced)
+									CBaseOp CalcOpAtPort = Solver.GetCalcUnitOp(UnitOpAtPort);
+									if (CalcOpAtPort.IsBalanced)
 									{
 										nInflowUOCount++;
 									}

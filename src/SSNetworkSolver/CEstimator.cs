@@ -729,7 +729,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             IFlowStream MyFlow = null;
             CNetworkPort MyPort = null;
             int i = -32767;
-            int IterPress = -32767;
+            int k = -32767;
             int j = -32767;
             int NumSpecPort = -32767;
             CLinearEquationSet Les = null;
@@ -750,10 +750,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 rng = new Random();
                 
                 j = mPorts.Count;
-                IterPress = 0;
-                for (; IterPress < j; IterPress++)
+                k = 0;
+                for (; k < j; k++)
                 {
-                    MyPort = (CNetworkPort)mPorts[IterPress];
+                    MyPort = (CNetworkPort)mPorts[k];
                     pPort = MyPort.Port;
                 
                     if((pPort.PortType == PortDirectionEnum.IN) || (pPort.PortType == PortDirectionEnum.BOTH))
@@ -786,10 +786,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     Les.Solve();
 
                     j = mVariables.GetUpperBound(0) + 1;
-                    IterPress = 0;
-                    for (; IterPress < j; IterPress++)
+                    k = 0;
+                    for (; k < j; k++)
                     {
-                        Value=mVariables[IterPress];
+                        Value=mVariables[k];
                         if ((Value.Type == BelneLia.Hydraulics.SSNetworkSolver.CEstimateVariable.VarType.MassFlow) && (Math.Abs(Value.Value) < 1E-06))
                         {
                             Value.Value = 1E-06;
@@ -804,9 +804,9 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 else
                 {
                     j = mPorts.Count;
-                    for(IterPress = 0; IterPress < j; IterPress++)
+                    for(k = 0; k < j; k++)
                     {
-                        MyPort = (CNetworkPort)mPorts[IterPress];
+                        MyPort = (CNetworkPort)mPorts[k];
                         pPort = MyPort.Port;
                         if ((pPort.PortType == PortDirectionEnum.IN) || (pPort.PortType == PortDirectionEnum.BOTH))
                         {
@@ -824,12 +824,12 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                     }
                     else
                     {
-                        for (IterPress = 0; IterPress < NumSpecPort; IterPress ++)
+                        for (k = 0; k < NumSpecPort; k ++)
 			            {
             				bool MyChange = true;
                             for (i = 0; i < j; i++)
                             {
-                                if (((CTear)Tears[IterPress]).Port.Name.Equals(((CTear)NewTears[i]).Port.Name))
+                                if (((CTear)Tears[k]).Port.Name.Equals(((CTear)NewTears[i]).Port.Name))
                                 {
                                     MyChange = false;
                                 }
