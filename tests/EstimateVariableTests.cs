@@ -20,7 +20,7 @@ namespace SSNetworkSolver.Tests
             var pressure = Variable(CEstimateVariable.VarType.Pressure, 1.0);
             Assert.True(flow == sameFlow && !(flow != sameFlow));
             Assert.True(flow != pressure && !(flow == pressure));
-            Assert.True(flow != null && !(flow == null) && !flow.Equals(null));
+            Assert.True(flow != null && !(flow == null) && !flow.Equals(null) && !flow.Equals("Port 0"));
 
             var set = new HashSet<CEstimateVariable> { new CEstimateVariable(), flow };
             Assert.False(set.Add(new CEstimateVariable()));

@@ -85,6 +85,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 mDescription = MyDesc;
                 mPort = MyPort;
                 mType = MyType;
+                mTypeIndex = -32767L;
                 mVariable = null;
             }
             catch (Exception e)
@@ -214,7 +215,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
             try
             {
-                return this == (CEstimateVariable) obj;
+                return this == (obj as CEstimateVariable);
             }
             catch (Exception e)
             {

@@ -653,7 +653,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                                         }
                                         else
                                         {
-                                            Value.Value = 1E-06;
+                                            Value.Value = (PriorValues[lj] + Value.Value < 0.0) ? -1E-06 : 1E-06;
                                         }
                                     }
                                     PriorValues[lj] = Value.Value;
@@ -792,7 +792,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         Value=mVariables[k];
                         if ((Value.Type == BelneLia.Hydraulics.SSNetworkSolver.CEstimateVariable.VarType.MassFlow) && (Math.Abs(Value.Value) < 1E-06))
                         {
-                            Value.Value = 1E-06;
+                            Value.Value = (Value.Value < 0.0) ? -1E-06 : 1E-06;
                         }
                     }
                 }
@@ -801,20 +801,21 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 {
                     Result = SSNS.SSNetworkSolver.InnerStatus.Recycle;
                 }
-                else
-                {
-                    j = mPorts.Count;
-                    for(k = 0; k < j; k++)
-                    {
-                        MyPort = (CNetworkPort)mPorts[k];
-                        pPort = MyPort.Port;
-                        if ((pPort.PortType == PortDirectionEnum.IN) || (pPort.PortType == PortDirectionEnum.BOTH))
-                        {
-                            MyFlow = MyPort.Port.FlowStream;
-                            MyFlow.MassFlowrate.Value = MyPort.Kludge;
-                        }
-                    }  
 
+                j = mPorts.Count;
+                for(k = 0; k < j; k++)
+                {
+                    MyPort = (CNetworkPort)mPorts[k];
+                    pPort = MyPort.Port;
+                    if ((pPort.PortType == PortDirectionEnum.IN) || (pPort.PortType == PortDirectionEnum.BOTH))
+                    {
+                        MyFlow = MyPort.Port.FlowStream;
+                        MyFlow.MassFlowrate.Value = MyPort.Kludge;
+                    }
+                }
+
+                if (Result != SSNS.SSNetworkSolver.InnerStatus.Recycle)
+                {
                     NumSpecPort = Tears.Count;      //To Use NumSpecPort here as a variable....
                     j = NewTears.Count;
 

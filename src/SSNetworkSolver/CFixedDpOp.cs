@@ -28,7 +28,8 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 mDp[0] = 0;
 
 
-                mPorts = new CNetworkPort[2];//Fixed to 2 ports
+                mPortCount = 2;
+                mPorts = new CNetworkPort[mPortCount];//Fixed to 2 ports
 
 
             }
@@ -166,7 +167,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         port = mPorts[i];
                         directionMultiplier = this.PortDirectionMultiplier(i);
 
-                        if (directionMultiplier * ports[i].FlowStream.MassFlowrate.Value > 0.0)
+                        if (directionMultiplier * ports[i].FlowStream.MassFlowrate.Value >= 0.0)
                         {
 
                             multipliers[i] = directionMultiplier;

@@ -266,10 +266,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
 
         internal void DumpToFile(String FileName, Boolean Style)
         {
+            StreamWriter ow = null;
             try
             {
                 FileInfo fl = new FileInfo(FileName);
-                StreamWriter ow;
                 ow = fl.CreateText();
                 if (Style == false)
                 {
@@ -307,11 +307,14 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                         }
                     }
                 }
-                ow.Close();
             }
             catch (Exception Exc)
             {
                 throw Exc;
+            }
+            finally
+            {
+                ow?.Close();
             }
         }
 

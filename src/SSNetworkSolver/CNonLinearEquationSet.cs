@@ -370,7 +370,10 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
             }
             finally
             {
-                mSolver.InnerTol = HMAX_original;
+                if (HMAX_original != RealValue.FEMPTY)
+                {
+                    mSolver.InnerTol = HMAX_original;
+                }
             }
         }
 

@@ -861,7 +861,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                                 for (int j = 0; j < fco.Ports.Length; j++)
                                 {
                                     CNetworkPort fnetprt = fco.Ports[j];
-                                    if (fnetprt.Port.PortType != PortDirectionEnum.Inlet || fnetprt.Port.PortType != PortDirectionEnum.Bidirectional)
+                                    if (fnetprt.Port.PortType != PortDirectionEnum.Inlet && fnetprt.Port.PortType != PortDirectionEnum.Bidirectional)
                                     {
                                         SS.UnitOp ff = null;
                                         fco.UnitOp.FlowDirectionAtPort(fnetprt.Port, ref ff);
@@ -3617,6 +3617,7 @@ namespace BelneLia.Hydraulics.SSNetworkSolver
                 return;
 
             string aosTop = key.GetValue("AOSTOP").ToString() + "bin\\";
+            key.Close();
 
             string oldPath = System.Environment.GetEnvironmentVariable("PATH");
             string newPath = aosTop + ";" + oldPath;
